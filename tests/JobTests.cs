@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using StandIn;
 using Xunit;
 
 namespace OrderBoard.Tests
