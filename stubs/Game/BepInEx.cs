@@ -16,11 +16,10 @@ namespace BepInEx
     {
         public BepInPlugin(string guid, string name, string version)
         {
-            GUID = guid; Name = name; Version = version;
+            GUID = guid; Name = name;
         }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
