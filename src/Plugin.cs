@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using HarmonyLib;
 using OrderBoard.Core;
 using Elralix.Admin;
 using UnityEngine;
