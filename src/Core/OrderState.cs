@@ -42,12 +42,12 @@ namespace OrderBoard.Core
                 {
                     // A failed TryParse writes 0, so a bad header leaves Cycle at 0 rather than
                     // -1.
-                    int.TryParse(p[1], System.Globalization.NumberStyles.Integer, CultureInfo.InvariantCulture, out state.Cycle);
-                    double.TryParse(p[2], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out state.CycleStart);
+                    int.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out state.Cycle);
+                    double.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out state.CycleStart);
                 }
                 else if (p.Length >= 4 && p[0] != ""
-                         && int.TryParse(p[1], System.Globalization.NumberStyles.Integer, CultureInfo.InvariantCulture, out var amount)
-                         && int.TryParse(p[2], System.Globalization.NumberStyles.Integer, CultureInfo.InvariantCulture, out var tier))
+                         && int.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var amount)
+                         && int.TryParse(p[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out var tier))
                 {
                     state.Orders.Add(new Order
                     {
