@@ -84,7 +84,7 @@ namespace OrderBoard
             double now = RealClock.Now;
             // CycleDays is floored at 0.01 days, so the period is never zero or negative; for
             // example 3 days gives 259200 seconds.
-            double period = Math.Max(0.01, (double)Plugin.CycleDays.Value) * 86400.0;
+            double period = Math.Max(0.01, Plugin.CycleDays.Value) * 86400.0;
             // A new cycle starts when the board has never had one, when a full period has passed,
             // or when the start lies in the future because the clock went back.
             if (_state.Cycle < 0
@@ -175,10 +175,9 @@ namespace OrderBoard
         /// </summary>
         internal static Dictionary<string, ZDO> Stall()
         {
-            Vector3 anchor = FameAnchor;
             Found.Clear();
             ZDOMan.instance.FindSectorObjects(
-                ZoneSystem.GetZone(anchor), new SimulationDistance(1, 0, true), Found, null);
+                ZoneSystem.GetZone(FameAnchor), new SimulationDistance(1, 0, true), Found, null);
             var result = new Dictionary<string, ZDO>();
             foreach (ZDO zdo in Found)
             {
