@@ -122,7 +122,7 @@ namespace OrderBoard
                 if (sign != null)
                 {
                     string name = order != null ? ItemNames.Of(order.Item) : "";
-                    string text = order == null ? "Заказов нет"
+                    string text = order == null ? OrderTexts.None
                         : order.Done ? OrderTexts.Done(order, name, order.DoneBy)
                         : OrderTexts.Open(order, name,
                             closesLocal.ToString("dd.MM", CultureInfo.InvariantCulture));

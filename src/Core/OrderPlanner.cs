@@ -36,7 +36,7 @@ namespace OrderBoard.Core
         public static int OpenTier(ICollection<string> worldKeys)
         {
             int open = 1;
-            for (int tier = 2; tier <= 8; tier++)
+            for (int tier = 2; tier <= OrderCatalog.MaxTier; tier++)
             {
                 // Tier n needs OpeningKeys[n-1]. The loop stops at the first missing key, so a
                 // later boss never opens a tier past a gap.
