@@ -109,7 +109,7 @@ namespace OrderBoard
             }
             _stallMissingReported = false;
             // The closing date is taken from the UTC clock and shows only day and month.
-            DateTime closesLocal = DateTime.UtcNow.AddSeconds(
+            DateTime closesUtc = DateTime.UtcNow.AddSeconds(
                 _state.CycleStart + period - now);
             for (int slot = 0; slot < 3; slot++)
             {
@@ -125,7 +125,7 @@ namespace OrderBoard
                     string text = order == null ? OrderTexts.None
                         : order.Done ? OrderTexts.Done(order, name, order.DoneBy)
                         : OrderTexts.Open(order, name,
-                            closesLocal.ToString("dd.MM", CultureInfo.InvariantCulture));
+                            closesUtc.ToString("dd.MM", CultureInfo.InvariantCulture));
                     text = "<color=white>" + text + "</color>";
                     // The sign is written only when its text differs, so unchanged signs cause no
                     // ownership change or network send.
